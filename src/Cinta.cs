@@ -82,7 +82,7 @@ class Cinta : Form {
     borde = nuevo;
     Directory.CreateDirectory(Path.GetDirectoryName(Ajustes));
     File.WriteAllText(Ajustes, nuevo == BarraApp.ABE_TOP ? "arriba" : "abajo");
-    if (IsHandleCreated) Acoplar();
+    Acoplar();
   }
 
   protected override void WndProc(ref Message m) {

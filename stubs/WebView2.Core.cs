@@ -8,13 +8,12 @@ namespace Microsoft.Web.WebView2.Core {
 
   public class CoreWebView2Environment {
     public static string CarpetaCargador;
-    public string UserDataFolder { get; private set; }
     public static void SetLoaderDllFolderPath(string folderPath) { CarpetaCargador = folderPath; }
     /// <summary>Crea la carpeta de datos del usuario, como el entorno de verdad.</summary>
     public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null,
         CoreWebView2EnvironmentOptions options = null) {
       if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-      return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+      return Task.FromResult(new CoreWebView2Environment());
     }
   }
 }

@@ -9,11 +9,7 @@ using Microsoft.Web.WebView2.Core;
 namespace Microsoft.Web.WebView2.WinForms {
   public class WebView2 : Control {
     Uri fuente;
-    public CoreWebView2Environment Entorno { get; private set; }
-    public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null) {
-      Entorno = environment;
-      return Task.FromResult(0);
-    }
+    public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null) { return Task.FromResult(0); }
     public Uri Source { get { return fuente; } set { fuente = value; Invalidate(); } }
     protected override void OnPaint(PaintEventArgs e) { e.Graphics.DrawString("WebView2: " + fuente, Font, Brushes.Black, 8, 8); }
   }
