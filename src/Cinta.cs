@@ -86,8 +86,10 @@ class Cinta : Form {
   }
 
   protected override void WndProc(ref Message m) {
-    if (m.Msg == mensaje && (int)m.WParam == BarraApp.ABN_POSCHANGED) Acoplar();
-    if (m.Msg == mensaje && (int)m.WParam == BarraApp.ABN_FULLSCREENAPP) TopMost = m.LParam == IntPtr.Zero;   // no tapa un programa a pantalla completa
+    if (m.Msg == mensaje) {
+      if ((int)m.WParam == BarraApp.ABN_POSCHANGED) Acoplar();
+      else if ((int)m.WParam == BarraApp.ABN_FULLSCREENAPP) TopMost = m.LParam == IntPtr.Zero;   // no tapa un programa a pantalla completa
+    }
     base.WndProc(ref m);
   }
 }
